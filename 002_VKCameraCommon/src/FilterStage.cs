@@ -55,8 +55,15 @@ namespace VKCamera.Common
 
                     try
                     {
-                        // Target and texture are made on the device, so they are released before
-                        // the device itself.
+                        // Target, texture, batch and effects are made on the device, so they are
+                        // released before the device itself.
+                        if (batch != null)
+                            batch.Dispose();
+                        if (cachedEffects != null)
+                            foreach (Effect effect in cachedEffects.Values)
+                                effect.Dispose();
+                        batch = null;
+                        cachedEffects = null;
                         ClearTarget();
                         ClearDevice();
 

@@ -1,0 +1,7 @@
+namespace SolneLin.Common.Backend.DataObjects
+{
+    public class FeedbackUser
+    {
+        public long owner_id { get; set; }
+    }
+}

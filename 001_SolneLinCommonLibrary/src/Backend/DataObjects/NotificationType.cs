@@ -1,0 +1,41 @@
+namespace SolneLin.Common.Backend.DataObjects
+{
+    public enum NotificationType
+    {
+        unknown,
+        like,
+        like_comment,
+        like_photo,
+        like_video,
+        like_comment_photo,
+        like_comment_topic,
+        like_comment_video,
+        post,
+        photo,
+        video,
+        comment_post,
+        comment_photo,
+        comment_video,
+        mention,
+        mention_comments,
+        mention_comment_photo,
+        mention_comment_video,
+        reply_comment,
+        reply_comment_photo,
+        reply_comment_video,
+        reply_topic,
+        reply_comment_market,
+        follow,
+        friend_accepted,
+        wall,
+        wall_publish,
+        gift,
+        vkv_transtf,
+        promote,
+        makeAdmin,
+        subscribe_wall,
+        businessNotifyIncomingTransferCreated,
+        businessNotifyReceivingTransferOk,
+        businessNotifyReceivingTransferError
+    }
+}

@@ -1,0 +1,8 @@
+namespace SolneLin.Common.Backend
+{
+    public enum ResultCode
+    {
+        Succeeded,
+        Failed
+    }
+}
