@@ -75,7 +75,7 @@ namespace OpenVKServer
             }
             context.Response.StatusCode = body == null ? 404 : 200;
             context.Response.ContentType = "application/json";
-            byte[] bytes = Encoding.UTF8.GetBytes(body == null ? "{}" : body.ToString());
+            byte[] bytes = Encoding.UTF8.GetBytes((body == null ? "{}" : body.ToString()) + "\n");
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }
