@@ -108,20 +108,24 @@ namespace SharpDX.Toolkit.Graphics
 
         public void SetData<T>(T[] data) where T : struct
         {
-            CheckAlive();
-            Span<byte> source = MemoryMarshal.AsBytes(data.AsSpan());
-            if (source.Length != pixels.Length)
-                throw new ArgumentException("Data size does not match the texture size");
-            source.CopyTo(pixels);
+            PixelBytes(data).CopyTo(pixels);
         }
 
         public void GetData<T>(T[] data) where T : struct
         {
+            pixels.CopyTo(PixelBytes(data));
+        }
+
+        /// <summary>
+        /// The bytes of data, which must hold exactly this texture's pixels.
+        /// </summary>
+        private Span<byte> PixelBytes<T>(T[] data) where T : struct
+        {
             CheckAlive();
-            Span<byte> destination = MemoryMarshal.AsBytes(data.AsSpan());
-            if (destination.Length != pixels.Length)
+            Span<byte> bytes = MemoryMarshal.AsBytes(data.AsSpan());
+            if (bytes.Length != pixels.Length)
                 throw new ArgumentException("Data size does not match the texture size");
-            pixels.CopyTo(destination);
+            return bytes;
         }
 
         /// <summary>
