@@ -107,15 +107,16 @@ namespace OpenVKServer
             if (parts.Length != 2 || !long.TryParse(parts[0], out ms) || !long.TryParse(parts[1], out seq))
                 return Error("last_id must be <unix ms>-<seq>");
             List<KeyValuePair<long[], JObject>> newer = notifications.Where(n => n.Key[0] > ms || (n.Key[0] == ms && n.Key[1] > seq)).ToList();
+            string newest = newer.Count > 0 ? Format(newer.Last().Key) : null;
             JObject response = new JObject
             {
                 ["items"] = new JArray(newer.Select(n => n.Value)),
                 ["profiles"] = data["profiles"] ?? new JArray(),
                 ["groups"] = data["groups"] ?? new JArray(),
-                ["next_last_id"] = newer.Count > 0 ? Format(newer.Last().Key) : lastIdText
+                ["next_last_id"] = newest ?? lastIdText
             };
-            if (newer.Count > 0)
-                response["new_lastId"] = Format(newer.Last().Key);
+            if (newest != null)
+                response["new_lastId"] = newest;
             return new JObject { ["response"] = response };
         }
 
