@@ -380,7 +380,7 @@ namespace SolneLin.Common.Library
             object value;
             // A stored value that is not an int is treated as missing, which makes the next poll
             // set a new baseline.
-            if (IsolatedStorageSettings.ApplicationSettings.TryGetValue(GetUserKey("OpenVK.Notifications.LastDate"), out value) && value is int)
+            if (IsolatedStorageSettings.ApplicationSettings.TryGetValue(GetUserKey(LastDateKey), out value) && value is int)
             {
                 return (int)value;
             }
@@ -389,14 +389,14 @@ namespace SolneLin.Common.Library
 
         private static void SaveLastDate(int value)
         {
-            IsolatedStorageSettings.ApplicationSettings[GetUserKey("OpenVK.Notifications.LastDate")] = value;
+            IsolatedStorageSettings.ApplicationSettings[GetUserKey(LastDateKey)] = value;
             IsolatedStorageSettings.ApplicationSettings.Save();
         }
 
         private static string ReadLastFetchId()
         {
             object value;
-            if (IsolatedStorageSettings.ApplicationSettings.TryGetValue(GetUserKey("OpenVK.Notifications.LastFetchId"), out value))
+            if (IsolatedStorageSettings.ApplicationSettings.TryGetValue(GetUserKey(LastFetchIdKey), out value))
             {
                 return value as string;
             }
@@ -413,7 +413,7 @@ namespace SolneLin.Common.Library
 
         private static void SaveLastFetchId(string value)
         {
-            IsolatedStorageSettings.ApplicationSettings[GetUserKey("OpenVK.Notifications.LastFetchId")] = value;
+            IsolatedStorageSettings.ApplicationSettings[GetUserKey(LastFetchIdKey)] = value;
             IsolatedStorageSettings.ApplicationSettings.Save();
         }
 
