@@ -45,15 +45,15 @@ namespace SolneLin.Common.Library
                 return;
             }
             _isChecking = true;
-            string text = ReadLastFetchId();
+            string fetchId = ReadLastFetchId();
             // With no saved cursor, this run only establishes one: nothing is shown, and the
             // newest item date is recorded so existing activity is never alerted on the next run.
-            bool establishingCursor = string.IsNullOrWhiteSpace(text);
+            bool establishingCursor = string.IsNullOrWhiteSpace(fetchId);
             if (establishingCursor)
             {
-                text = CreateInitialFetchId();
+                fetchId = CreateInitialFetchId();
             }
-            NewsFeedService.Current.FetchNotifications(text, delegate(BackendResult<NotificationData, ResultCode> res)
+            NewsFeedService.Current.FetchNotifications(fetchId, delegate(BackendResult<NotificationData, ResultCode> res)
             {
                 bool hasUpdates = false;
                 try
@@ -63,10 +63,10 @@ namespace SolneLin.Common.Library
                         NotificationData resultData = res.ResultData;
                         // new_lastId takes priority over next_last_id; the cursor is left
                         // unchanged when both are blank, so the next poll reuses the old one.
-                        string text2 = (!string.IsNullOrWhiteSpace(resultData.new_lastId)) ? resultData.new_lastId : resultData.next_last_id;
-                        if (!string.IsNullOrWhiteSpace(text2))
+                        string nextFetchId = (!string.IsNullOrWhiteSpace(resultData.new_lastId)) ? resultData.new_lastId : resultData.next_last_id;
+                        if (!string.IsNullOrWhiteSpace(nextFetchId))
                         {
-                            SaveLastFetchId(text2);
+                            SaveLastFetchId(nextFetchId);
                         }
                         if (establishingCursor)
                         {
@@ -176,7 +176,7 @@ namespace SolneLin.Common.Library
                 case NotificationType.like_comment_photo:
                 case NotificationType.like_comment_topic:
                 case NotificationType.like_comment_video:
-                    return pushSettings.@like;
+                    return pushSettings.like;
                 case NotificationType.post:
                 case NotificationType.photo:
                 case NotificationType.video:
@@ -243,10 +243,10 @@ namespace SolneLin.Common.Library
                     return user;
                 }
             }
-            User user2 = (notification.ParsedFeedback as User) ?? (notification.ParsedParent as User);
-            if (user2 != null)
+            User linkedUser = (notification.ParsedFeedback as User) ?? (notification.ParsedParent as User);
+            if (linkedUser != null)
             {
-                return user2;
+                return linkedUser;
             }
             if (notification.ParsedFeedback is List<FeedbackUser> feedbackUsers && feedbackUsers.Count > 0)
             {
@@ -407,8 +407,8 @@ namespace SolneLin.Common.Library
         {
             // Milliseconds since the Unix epoch plus a "-0" suffix; for example 1500000000000
             // becomes "1500000000000-0".
-            long num = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-            return num.ToString(CultureInfo.InvariantCulture) + "-0";
+            long milliseconds = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            return milliseconds.ToString(CultureInfo.InvariantCulture) + "-0";
         }
 
         private static void SaveLastFetchId(string value)
