@@ -407,7 +407,7 @@ namespace SolneLin.Common.Library
         {
             // Milliseconds since the Unix epoch plus a "-0" suffix; for example 1500000000000
             // becomes "1500000000000-0".
-            long milliseconds = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            long milliseconds = (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalMilliseconds;
             return milliseconds.ToString(CultureInfo.InvariantCulture) + "-0";
         }
 
