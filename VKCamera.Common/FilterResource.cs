@@ -13,14 +13,14 @@ namespace VKCamera.Common
 
         /// <summary>
         /// The array is stored as given, not copied, so the caller must not change it afterwards.
-        /// width times height should equal d.Length.
+        /// width times height should equal data.Length.
         /// </summary>
-        public FilterResource(int w, int h, string n, int[] d)
+        public FilterResource(int width, int height, string name, int[] data)
         {
-            width = w;
-            height = h;
-            data = d;
-            name = n;
+            this.width = width;
+            this.height = height;
+            this.data = data;
+            this.name = name;
         }
     }
 }
